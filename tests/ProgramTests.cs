@@ -1,8 +1,8 @@
 using System;
+using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using CtrlProblemPoidVtom;
 using Xunit;
 
 namespace CtrlProblemPoidVtom.Tests
@@ -95,7 +95,7 @@ namespace CtrlProblemPoidVtom.Tests
                 + "<Resource name='FREE' type='W' current='1'><Value>2</Value></Resource>"
                 + "<Resource name='OTHER' type='V' current='2'><Value>2</Value></Resource>", "");
             var rows = new XPATH(path).SearchXPathNavigator1("/Domain/Resources/Resource", "name").Rows;
-            Assert.Equal(new object[] { "FULL", "2", "2" }, Assert.Single(rows.Cast<System.Data.DataRow>()).ItemArray);
+            Assert.Equal(new object[] { "FULL", "2", "2" }, Assert.Single(rows.Cast<DataRow>()).ItemArray);
         }
 
         [Fact]
@@ -105,7 +105,7 @@ namespace CtrlProblemPoidVtom.Tests
                 "<Job name='J1' status='R'><ExpectedResources><ExpectedResource resource='A'/><ExpectedResource resource='B'/></ExpectedResources></Job>"
                 + "<Job name='J2' status='W'><ExpectedResources><ExpectedResource resource='C'/></ExpectedResources></Job>");
             var rows = new XPATH(path).SearchXPathNavigator2("/Domain/Environments/Environment/Applications/Application/Jobs/Job", "name").Rows;
-            Assert.Equal(new[] { "J1 R A", "J1 R B" }, rows.Cast<System.Data.DataRow>().Select(row => string.Join(" ", row.ItemArray)));
+            Assert.Equal(new[] { "J1 R A", "J1 R B" }, rows.Cast<DataRow>().Select(row => string.Join(" ", row.ItemArray)));
         }
     }
 }
