@@ -53,8 +53,8 @@ namespace CtrlProblemPoidVtom
                     break;
             }
 
-            Program look1 = new Program();
-            look1.launchCTRL(args[0]);
+            Program controle = new Program();
+            controle.launchCTRL(args[0]);
 
         }
 
@@ -68,12 +68,12 @@ namespace CtrlProblemPoidVtom
             bool probleme = false;
             DataSet resultQuery = new DataSet();
 
-            XPATH look1 = new XPATH(cheminXpath);
+            XPATH lecteurExport = new XPATH(cheminXpath);
             // This holds W resources already filtered to those at their maximum. The join below
             // only has to check whether a job holds each one.
-            DataTable tableResultat = look1.SearchXPathNavigator1("/Domain/Resources/Resource", "name");
+            DataTable tableResultat = lecteurExport.SearchXPathNavigator1("/Domain/Resources/Resource", "name");
             // This holds one row per (running job, expected resource) pair.
-            DataTable tableResultat2 = look1.SearchXPathNavigator2("/Domain/Environments/Environment/Applications/Application/Jobs/Job", "name");
+            DataTable tableResultat2 = lecteurExport.SearchXPathNavigator2("/Domain/Environments/Environment/Applications/Application/Jobs/Job", "name");
             DataTable tableResultat3 = new DataTable();
 
             SQLiteConnection myconn = new SQLiteConnection("Data Source=MaBaseDeDonneesCtrlProblemPoidVtom.sqlite;Version=3;");
