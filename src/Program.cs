@@ -184,8 +184,8 @@ namespace CtrlProblemPoidVtom
             DataTable tableResultQuery = new DataTable();
 
             tableResultQuery.Columns.Add("name", typeof(string));
-            tableResultQuery.Columns.Add("valueMax", typeof(string));
             tableResultQuery.Columns.Add("valueCurrent", typeof(string));
+            tableResultQuery.Columns.Add("valueMax", typeof(string));
 
 
 
@@ -215,8 +215,7 @@ namespace CtrlProblemPoidVtom
                     {
 
                         // Values are added by position: name, current, then max. The caller also
-                        // reads them by position, so the column names here do not decide where
-                        // each value lands.
+                        // reads them by position, and the columns are named in that order.
                         tableResultQuery.Rows.Add(nodeIterator.Current.GetAttribute(attribute, ""), nodeIterator.Current.GetAttribute("current", ""), valueMax);
 
                     }
