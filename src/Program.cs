@@ -199,12 +199,12 @@ namespace CtrlProblemPoidVtom
                 {
                     char[] delimiterChars = { '>', '<' };
 
-                    string[] arrayString = nodeIterator.Current.InnerXml.ToString().Split(delimiterChars);
+                    string[] arrayString = nodeIterator.Current.InnerXml.Split(delimiterChars);
                     // InnerXml is split on both '<' and '>', so index 2 is the text inside the
                     // first child element. For "<a>5</a>" the parts are "", "a", "5", "/a", "" and
                     // the value taken is "5". If the resource has no child element, the split
-                    // yields one part and GetValue(2) throws.
-                    string valueMax = arrayString.GetValue(2).ToString();
+                    // yields one part and arrayString[2] throws.
+                    string valueMax = arrayString[2];
                    
 
                     
@@ -258,8 +258,8 @@ namespace CtrlProblemPoidVtom
             while (nodeIterator.MoveNext())
             {
 
-                string attributName = nodeIterator.Current.GetAttribute("name", "").ToString();
-                string Status = nodeIterator.Current.GetAttribute("status", "").ToString();
+                string attributName = nodeIterator.Current.GetAttribute("name", "");
+                string Status = nodeIterator.Current.GetAttribute("status", "");
 
                 // Any status containing the letter R counts as running. Jobs in every other status
                 // are ignored, so their resources count as unheld.
@@ -275,9 +275,9 @@ namespace CtrlProblemPoidVtom
 
                     // GetAttribute returns an empty string when the attribute is absent, so only
                     // children that carry a resource attribute produce a row.
-                    if (nodeIterator.Current.GetAttribute("resource", "").ToString() != "")
+                    if (nodeIterator.Current.GetAttribute("resource", "") != "")
                     {
-                        string attributresource = nodeIterator.Current.GetAttribute("resource", "").ToString();
+                        string attributresource = nodeIterator.Current.GetAttribute("resource", "");
                         tableResultQuery.Rows.Add(attributName, Status, attributresource);
 
                     }
@@ -288,9 +288,9 @@ namespace CtrlProblemPoidVtom
                     while (nodeIterator.Current.MoveToNext())
                     {
 
-                        if (nodeIterator.Current.GetAttribute("resource", "").ToString() != "")
+                        if (nodeIterator.Current.GetAttribute("resource", "") != "")
                         {
-                            string attributresource = nodeIterator.Current.GetAttribute("resource", "").ToString();
+                            string attributresource = nodeIterator.Current.GetAttribute("resource", "");
                             tableResultQuery.Rows.Add(attributName, Status, attributresource);
                         }
                         
