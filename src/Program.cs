@@ -66,7 +66,6 @@ namespace CtrlProblemPoidVtom
             // on existing tables.
             SQLiteConnection.CreateFile("MaBaseDeDonneesCtrlProblemPoidVtom.sqlite");
             bool probleme = false;
-            DataSet resultQuery = new DataSet();
 
             XPATH lecteurExport = new XPATH(cheminXpath);
             // This holds W resources already filtered to those at their maximum. The join below
@@ -85,7 +84,6 @@ namespace CtrlProblemPoidVtom
             SQLiteCommand com1 = new SQLiteCommand(creattable1, myconn);
             SQLiteCommand com2 = new SQLiteCommand(creattable2, myconn);
             SQLiteCommand com3 = new SQLiteCommand(creattable3, myconn);
-            SQLiteCommand com4 = new SQLiteCommand(creattable3, myconn);
             com1.ExecuteNonQuery();
             com2.ExecuteNonQuery();
             com3.ExecuteNonQuery();
@@ -247,12 +245,6 @@ namespace CtrlProblemPoidVtom
             XPathExpression resourcePath = navigator.Compile(xPathString);
             XPathNodeIterator nodeIterator = navigator.Select(resourcePath);
 
-            // Donner toute les valeurs des environnement 
-            XPathNodeIterator nodeIterator3;
-            // This iterator is selected but never advanced. Resources are reached by moving from
-            // each Job node instead.
-            XPathExpression resourcePath3 = navigator.Compile("/Domain/Environments/Environment/Applications/Application/Jobs/Job/ExpectedResources/ExpectedResource");
-            nodeIterator3 = navigator.Select(resourcePath3);
 
 
             while (nodeIterator.MoveNext())
